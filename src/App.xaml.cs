@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace Mabocchi
+{
+    public partial class App : Application
+    {
+    }
+}
