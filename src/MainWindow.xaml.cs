@@ -50,7 +50,7 @@ namespace Mabocchi
             }
         }
 
-        private void buttonExport_Click(object sender, RoutedEventArgs e)
+        private async void buttonExport_Click(object sender, RoutedEventArgs e)
         {
             try
             {
@@ -61,7 +61,7 @@ namespace Mabocchi
                 if (dialog.ShowDialog(this) == true)
                 {
                     progressBar.Visibility = Visibility.Visible;
-                    Task.Run(() =>
+                    await Task.Run(() =>
                     {
                         List<(short[] Left, short[] Right)> solos = new List<(short[] Left, short[] Right)>();
                         foreach (string file in sourceFiles)
@@ -90,8 +90,7 @@ namespace Mabocchi
 
                         Dispatcher.Invoke(() => textStatus.Text = "合奏音を合成しています...");
                         // Max throws on an empty sequence, so exporting with no listed videos
-                        // fails here. The exception escapes Task.Run and is never seen by the
-                        // catch below, because the task is not awaited.
+                        // fails here, and the awaited task hands the exception to the catch below.
                         int max = solos.Max(p => Math.Max(p.Left.Length, p.Right.Length));
                         // Sums are kept in double so that several loud parts can add up without
                         // wrapping during accumulation. A shorter solo simply stops contributing
@@ -159,9 +158,7 @@ namespace Mabocchi
             }
             catch (Exception exception)
             {
-                // This only covers failures up to the point where the task is started. Errors
-                // inside Task.Run never reach this handler, so the progress bar stays visible
-                // after them.
+                // The task is awaited, so failures inside it are reported here as well.
                 progressBar.Visibility = Visibility.Hidden;
                 MessageBox.Show(this, exception.Message, "エラー", MessageBoxButton.OK);
             }
