@@ -93,8 +93,8 @@ namespace Mabocchi
                         // fails here, and the awaited task hands the exception to the catch below.
                         int max = solos.Max(p => Math.Max(p.Left.Length, p.Right.Length));
                         // Sums are kept in double so that several loud parts can add up without
-                        // wrapping during accumulation. A shorter solo simply stops contributing
-                        // after its own length.
+                        // wrapping during accumulation, and are clipped to the 16-bit range below.
+                        // A shorter solo simply stops contributing after its own length.
                         double[] left = new double[max];
                         double[] right = new double[max];
 
@@ -108,11 +108,11 @@ namespace Mabocchi
 
                         var leftData = new short[left.Length];
                         for (int i = 0; i < leftData.Length; i++)
-                            leftData[i] = (short)left[i];
+                            leftData[i] = (short)Math.Max(short.MinValue, Math.Min(short.MaxValue, left[i]));
 
                         var rightData = new short[right.Length];
                         for (int i = 0; i < rightData.Length; i++)
-                            rightData[i] = (short)right[i];
+                            rightData[i] = (short)Math.Max(short.MinValue, Math.Min(short.MaxValue, right[i]));
 
                         var wave = new Wave
                         {
