@@ -61,10 +61,12 @@ namespace Mabocchi
                 if (dialog.ShowDialog(this) == true)
                 {
                     progressBar.Visibility = Visibility.Visible;
+                    // The task works on a copy, so adding or removing a video meanwhile is safe.
+                    var files = sourceFiles.ToList();
                     await Task.Run(() =>
                     {
                         List<(short[] Left, short[] Right)> solos = new List<(short[] Left, short[] Right)>();
-                        foreach (string file in sourceFiles)
+                        foreach (string file in files)
                         {
                             Dispatcher.Invoke(() => textStatus.Text = Path.GetFileNameWithoutExtension(file) + "を処理しています...");
                             string temppath = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".wav");
