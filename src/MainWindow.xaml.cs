@@ -75,7 +75,7 @@ namespace Mabocchi
                                 var source = new MediaFile { Filename = file };
                                 var target = new MediaFile { Filename = temppath };
                                 using (var engine = new MediaToolkit.Engine())
-                                    engine.Convert(source, target);
+                                    engine.Convert(source, target, new ConversionOptions { AudioSampleRate = AudioSampleRate.Hz44100 });
 
                                 // The temp WAV is read fully into memory before the finally block
                                 // deletes it, so the trimmed samples never depend on the file
@@ -122,8 +122,8 @@ namespace Mabocchi
                             BodyRight = rightData,
                         };
                         // The header must be rebuilt after the bodies are set, because the
-                        // constructor sized it for empty bodies. The 44100 rate is assumed here
-                        // and is not taken from the sources.
+                        // constructor sized it for empty bodies. Each source was converted at
+                        // 44100 Hz above.
                         wave.InitHeaderByBody(44100);
 
                         var temppath2 = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".wav");
