@@ -10,11 +10,6 @@ namespace MediaToolkit
 {
     public class Engine : IDisposable
     {
-        public void Convert(MediaFile input, MediaFile output)
-        {
-            Convert(input, output, new ConversionOptions());
-        }
-
         /// <summary>Overwrites the output, and throws when ffmpeg fails.</summary>
         public void Convert(MediaFile input, MediaFile output, ConversionOptions options)
         {
