@@ -46,14 +46,14 @@ namespace Mabocchi
             using (FileStream fs = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read))
             {
                 BinaryReader d_in = new BinaryReader(fs);                                                       // Read in bytes in little endian order.
-                wave.Header.RiffHeader = Encoding.GetEncoding(20127).GetString(d_in.ReadBytes(4));              // Contains letters "RIFF" in ASCII form
+                wave.Header.RiffHeader = Encoding.ASCII.GetString(d_in.ReadBytes(4));                           // Contains letters "RIFF" in ASCII form
                 wave.Header.FileSize = System.BitConverter.ToInt32(d_in.ReadBytes(4), 0);			            // This is the size of the entire file in bytes minus 8 bytes
-                wave.Header.WaveHeader = Encoding.GetEncoding(20127).GetString(d_in.ReadBytes(4));              // Contains letters "WAVE"
+                wave.Header.WaveHeader = Encoding.ASCII.GetString(d_in.ReadBytes(4));                           // Contains letters "WAVE"
                 bool fmtReaded = false;
                 bool dataReaded = false;
                 while (!fmtReaded || !dataReaded)
                 {
-                    string maybeFormatChunk = Encoding.GetEncoding(20127).GetString(d_in.ReadBytes(4));	// Either "fmt " or "data"
+                    string maybeFormatChunk = Encoding.ASCII.GetString(d_in.ReadBytes(4));	// Either "fmt " or "data"
                     if (maybeFormatChunk.ToLower() == "fmt ")                                                 // "fmt " chunk
                     {
                         wave.Header.FormatChunk = maybeFormatChunk;		                                    // Letters "fmt "
@@ -122,7 +122,7 @@ namespace Mabocchi
                         }
                         // The play time is derived from the per-channel sample count. For example,
                         // 44100 samples at 44100 Hz gives 1000 ms.
-                        wave.Header.PlayTimeMsec = (int)(((double)(wave.BodyLeft.Length) / (double)wave.Header.SamplingRate) * 1000);
+                        wave.Header.PlayTimeMsec = (int)((double)wave.BodyLeft.Length / wave.Header.SamplingRate * 1000);
                         dataReaded = true;
                         continue;
                     }
