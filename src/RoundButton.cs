@@ -11,10 +11,5 @@ namespace Mabocchi
             // style keyed by this type rather than from Button's style.
             DefaultStyleKeyProperty.OverrideMetadata(typeof(RoundButton), new FrameworkPropertyMetadata(typeof(RoundButton)));
         }
-
-        public override void OnApplyTemplate()
-        {
-            base.OnApplyTemplate();
-        }
     }
 }
